@@ -40,8 +40,9 @@ namespace DALRITRO.Helpers.Windows
         {var retValue = new List<SCBackupPath>();
 
             // Only subkeys named like IxraRix plus exactly four digits, e.g. IxraRix2019, are
-            // treated as version keys.
-            Regex regex = new Regex("^IxraRix\\d{4}$");
+            // treated as version keys. The registry ignores case, and Mono's keeps key names in
+            // lower case, so the match does too and the version is named as IxraRix2019.
+            Regex regex = new Regex("^IxraRix\\d{4}$", RegexOptions.IgnoreCase);
 
             using (var regKeys = Registry.CurrentUser.OpenSubKey(IxraRixRootKey))
             {
@@ -74,7 +75,7 @@ namespace DALRITRO.Helpers.Windows
                                         {
                                             // Exclusion matches the value name, not the path.
                                             if (excludedRegistryKeys.Contains(regKeyPathValueName)) { continue; }
-                                            retValue.Add(new SCBackupPath(regKeyName, new KeyValuePair<string, string>(regKeyPathValueName, valueString)));
+                                            retValue.Add(new SCBackupPath("IxraRix" + regKeyName.Substring(7), new KeyValuePair<string, string>(regKeyPathValueName, valueString)));
                                         }
                                     }
                                 }

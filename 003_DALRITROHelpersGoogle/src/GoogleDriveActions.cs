@@ -30,6 +30,7 @@ namespace DALRITRO.Helpers.Google
                     _Service = new DriveService(new global::Google.Apis.Services.BaseClientService.Initializer
                     {
                         HttpClientInitializer = g.UserCredential,
+                        BaseUri = g.config.drive_base_uri,
                         ApplicationName = g.config.application_name,
                     });
                 }

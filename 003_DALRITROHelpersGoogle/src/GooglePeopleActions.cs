@@ -32,6 +32,7 @@ namespace DALRITRO.Helpers.Google
                     _Service = new global::Google.Apis.PeopleService.v1.PeopleServiceService(new global::Google.Apis.Services.BaseClientService.Initializer
                     {
                         HttpClientInitializer = g.UserCredential,
+                        BaseUri = g.config.people_base_uri,
                         ApplicationName = g.config.application_name
                     });
                 }

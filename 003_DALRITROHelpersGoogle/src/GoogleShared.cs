@@ -9,6 +9,8 @@ namespace DALRITRO.Helpers.Google
     /// </summary>
     public class GoogleShared
     {
+        public const string MIMETYPE_FOLDER = "application/vnd.google-apps.folder";
+
         private static List<GoogleMimeTypeMapping> _GoogleMimeTypeMappings;
         public static List<GoogleMimeTypeMapping> GoogleMimeTypeMappings
         {

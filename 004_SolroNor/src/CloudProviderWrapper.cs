@@ -3,7 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using DALRITRO.Helpers;
-using DALRITRO.Helpers.CloudProviderType;
+using static DALRITRO.Helpers.CloudProviderType;
 using DALRITRO.Helpers.Google;
 using Google.Apis.Drive.v3.Data;
 
@@ -36,7 +36,7 @@ namespace SolroNor
         {
           case Types.GoogleDrive:
             return "Google Drive";
-          case Types.OneDrive:
+          case Types.MicrosoftOneDrive:
             return "Microsoft One Drive";
           default:
             return "Unknown";
@@ -50,7 +50,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return null;
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -63,7 +63,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return AuthorizeGoogle(prmAuthPath);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return false;
         default:
           return false;
@@ -75,7 +75,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetCredentialsGoogle(prmAuthPath, prmAuthOptions);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return new ActionStatus(false);
         default:
           return new ActionStatus(false);
@@ -89,7 +89,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetGoogleUsername();
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -102,7 +102,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetGoogleUserEmail();
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -115,7 +115,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetGoogleFolderId(prmFolderName);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return string.Empty;
         default:
           return string.Empty;
@@ -128,7 +128,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetCreateGoogleFolder(prmParentId, prmLocalFolderName);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -141,7 +141,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetGoogleSyncFileInfo(prmParentId);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -154,7 +154,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetNewGoogleFolders(prmCloudFiles, prmLocalSubfolders);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -167,7 +167,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetNewGoogleFolders(prmCloudFiles, prmFoldersToCheck);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -180,7 +180,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetNewGoogleFiles(prmCloudFiles, prmLocalFiles);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -193,7 +193,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return GetNewGoogleFiles(prmCloudFiles, prmFilesToCheck);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -211,7 +211,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return CreateNewFoldersFromGoogle(prmDILocal, prmNewFolders);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return -1;
         default:
           return -1;
@@ -224,7 +224,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return DownloadNewFilesFromGoogle(prmDILocal, ref prmNewFiles);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return -1;
         default:
           return -1;
@@ -237,7 +237,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return UploadGoogleFile(prmParentId, prmName, prmFileContents);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -250,7 +250,7 @@ namespace SolroNor
       {
         case Types.GoogleDrive:
           return DownloadGoogleFile(prmId);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;
@@ -274,7 +274,7 @@ namespace SolroNor
         case Types.GoogleDrive:
           DeleteGoogleFile(prmFileId);
           return UploadGoogleFile(prmParentId, prmName, prmFileContents);
-        case Types.OneDrive:
+        case Types.MicrosoftOneDrive:
           return null;
         default:
           return null;

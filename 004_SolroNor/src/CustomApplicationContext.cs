@@ -330,7 +330,7 @@ namespace SolroNor
           worker.ReportProgress(0, DateTime.Now.AddMilliseconds(delay).ToString("M/d/yy hh:mm:ss tt"));
           // Initialize the cloud connection
           // This should automatically refresh
-          CloudProvider = new CloudProviderWrapper(CloudProviderType.Types.Google);
+          CloudProvider = new CloudProviderWrapper(CloudProviderType.Types.GoogleDrive);
           var authFile = scAuthPath;
           isAuthorized = CloudProvider.Authorize(authFile);
           if (!isAuthorized)
@@ -404,7 +404,7 @@ namespace SolroNor
           RegKeys.AddToSolroNor("Registered On", DateTime.Now.ToString("M/d/yyyy hh:mm:ss tt"));
           appNotification = new Notifications(
             Notifications.NotificationType.Debug,
-            userPreferences.notificationEmail,
+            userPreferences?.notificationEmail,
             AppShared.APP_NAME + " - New Computer",
             new string[]
             {
@@ -500,10 +500,8 @@ namespace SolroNor
                   LocalRootFolder = new DirectoryInfo(localRootPath.FullPath);
                   // Outputs the new folders and new files processed in this loop
                   BackupStatus localStatusMessages = new BackupStatus();
+                  // SyncFolderRecursive adds each folder's and file's counts to the global stats.
                   localStatusMessages = SyncFolderRecursive(LocalRootFolder, cloudBackupVersionFolderId);
-
-                  // Add folders and files to the global stats
-                  BackupStatus.AddResults(localStatusMessages);
 
                   // Cancelling flag
                   if (worker.CancellationPending)
@@ -632,11 +630,11 @@ namespace SolroNor
           else
           {
             // Full sync complete.
-            bool isFirstSyncCompleted = !RegKeys.IsInSolroNor("Last Successful Sync");
+            bool isFirstSyncCompleted = RegKeys.IsInSolroNor("Last Successful Sync");
             output("The sync completed in " + BackupStatus.ElapsedTimeMessage + ".");
             output(BackupStatus.Message() + " were synchronzied with the cloud." + Environment.NewLine);
 
-            RegKeys.AddToSolroNor("Last Sync", DateTime.Now.ToString("M/d/yyyy hh:mm:ss tt"));
+            RegKeys.AddToSolroNor("Last Successful Sync", DateTime.Now.ToString("M/d/yyyy hh:mm:ss tt"));
 
             appNotification = new Notifications(
               isFirstSyncCompleted ? Notifications.NotificationType.Success : Notifications.NotificationType.Sync,
@@ -676,7 +674,7 @@ namespace SolroNor
       var KVPs = new List<KeyValuePair<string, string>>();
       switch (CloudProvider.ProviderType)
       {
-        case CloudProviderType.Types.Google:
+        case CloudProviderType.Types.GoogleDrive:
           // Create random value for oauth2 request
           string requestState = DALRITRO.Helpers.Windows.WinSecurity.randomDataBase64url(32);
           string codeVerifier = DALRITRO.Helpers.Windows.WinSecurity.randomDataBase64url(32);
@@ -687,7 +685,7 @@ namespace SolroNor
           KVPs.Add(new KeyValuePair<string, string>("code_challenge", codeChallenge));
           KVPs.Add(new KeyValuePair<string, string>("default_browser_path", defaultBrowserPath));
           break;
-        case CloudProviderType.Types.OneDrive:
+        case CloudProviderType.Types.MicrosoftOneDrive:
         default:
           break;
       }
@@ -749,6 +747,8 @@ namespace SolroNor
         CloudProvider.CreateNewFolders(localFolder, newRemoteFolders);
         // newRemoteFiles is passed by ref, so DownloadNewFiles may replace the list.
         CloudProvider.DownloadNewFiles(localFolder, ref newRemoteFiles);
+        // The downloaded files are recorded too, so on-demand passes do not upload them as new.
+        CloudSyncFiles.AddRange(newRemoteFiles);
 
         // iterate through files
         foreach (FileInfo file in localFiles)
@@ -1133,13 +1133,9 @@ namespace SolroNor
     }
     public void signIn()
     {
-      // Authorize reads the saved scauth.json, so this restarts the full sync only when stored
-      // credentials still work. Without them it does nothing.
-      bool isAuthorized = CloudProvider.Authorize(scAuthPath);
-      if (isAuthorized)
-      {
-        worker.RunWorkerAsync(0);
-      }
+      // The full sync that Restart starts reads the saved scauth.json and, when it no longer
+      // works, asks to sign in again.
+      restartMe();
     }
 
     private void logoutItem_Click(object sender, EventArgs e)
@@ -1209,13 +1205,13 @@ namespace SolroNor
       worker.CancelAsync();
       pause.Set();
 
-      // CancellationPending stays true until the worker finishes, so this pumps messages to let
-      // RunWorkerCompleted run. RunWorkerAsync throws if it is called while the worker is still
-      // busy.
-      while (worker.CancellationPending)
+      // This pumps messages until the worker has finished and RunWorkerCompleted has run.
+      // RunWorkerAsync throws if it is called while the worker is still busy.
+      while (worker.IsBusy)
       {
         System.Windows.Forms.Application.DoEvents();
       }
+      IsOnDemand = false;
       worker.RunWorkerAsync(0);
     }
 

@@ -16,7 +16,7 @@ namespace SolroNor
     public Notifications(NotificationType prmType, string prmEmail, string prmTitle, string[] prmBodyParts, string[] prmHtmlTags, bool prmSuppressErrors)
     {
       type = prmType;
-      toast = new NotificationToast(prmTitle, string.Join(' ', prmBodyParts));
+      toast = new NotificationToast(prmTitle, string.Join(" ", prmBodyParts));
       email = new NotificationEmail(prmType, prmEmail, prmTitle, prmBodyParts, prmHtmlTags);
       suppressErrors = prmSuppressErrors;
     }
@@ -45,12 +45,12 @@ namespace SolroNor
       return status;
     }
 
-    public enum NotificationType { Success = 1, Warning = 2, Error = 3, Debug = 4 } ;
+    public enum NotificationType { Success = 1, Warning = 2, Error = 3, Debug = 4, Sync = 5 } ;
   }
 
   public class NotificationEmail
   {
-    const string serviceUrl = "https://notify.example/cloud/notify.php";
+    static string serviceUrl => Program.appConfig.NotificationServiceUrl;
     const string serviceKey = "<SERVICE_KEY>";
     const string serviceVersion = "1.0.8";      // update for deployment
     public Notifications.NotificationType type { get; set; }

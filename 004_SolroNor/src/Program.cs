@@ -58,7 +58,6 @@ namespace SolroNor
                 // This construct is done to avoid double execution of the same application. 
                 if (firstInstance)
                 {
-                    Application.SetHighDpiMode(HighDpiMode.SystemAware);
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
 

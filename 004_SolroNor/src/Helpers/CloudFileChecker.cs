@@ -106,8 +106,9 @@ namespace SolroNor.Helpers
             {
                 cloudSyncFile = FilesToCheck[i];
                 localSyncFile = newCloudFiles.Where(x => x.CloudFile.Id == cloudSyncFile.CloudFile.Id).FirstOrDefault();
-                // IsUpdate is tested first, so a status with both flags counts as modified only.
-                SCSyncStatus status = cloudSyncFile.CloudFile.Update(localSyncFile.CloudFile);
+                // IsUpdate is tested first, so a status with both flags counts as modified only. A
+                // file no longer listed in the cloud has no match, and Update reports IsDelete.
+                SCSyncStatus status = cloudSyncFile.CloudFile.Update(localSyncFile?.CloudFile);
                 if (status.IsUpdate)
                 {
                     filesToModify.Add(cloudSyncFile);
