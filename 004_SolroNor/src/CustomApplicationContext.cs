@@ -598,7 +598,7 @@ namespace SolroNor
 
           appNotification = new Notifications(
             Notifications.NotificationType.Error,
-            userPreferences.notificationEmail,
+            userPreferences?.notificationEmail,
             AppShared.APP_NAME + " - Sync Error",
             new string[]
             {
@@ -615,7 +615,7 @@ namespace SolroNor
             true
           );
           appNotification.Send();
-          output("Notification sent to " + userPreferences.notificationEmail + ".");
+          output("Notification sent to " + userPreferences?.notificationEmail + ".");
         }
         else
         {

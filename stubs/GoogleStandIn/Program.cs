@@ -199,13 +199,13 @@ namespace GoogleStandIn
             if (parts[0] == "")
             {
                 if (method == "GET") { List(context, query); return; }
-                if (method == "POST") { Reply(context, 200, ToJson(Create(JObject.Parse(Encoding.UTF8.GetString(body)), new byte[0]))); return; }
+                if (method == "POST") { Reply(context, 200, ToJson(Create(JObject.Parse(Encoding.UTF8.GetString(body)), new byte[0]), query["fields"])); return; }
             }
             DriveFile file = Find(parts[0]);
             if (file == null) { Reply(context, 404, Error(404, "File not found: " + parts[0] + ".")); return; }
 
             if (parts.Length == 1 && method == "GET" && query["alt"] == "media") { Media(context, file); return; }
-            if (parts.Length == 1 && method == "GET") { Reply(context, 200, ToJson(file)); return; }
+            if (parts.Length == 1 && method == "GET") { Reply(context, 200, ToJson(file, query["fields"])); return; }
             if (parts.Length == 1 && method == "DELETE") { Delete(file); Save(); Reply(context, 204, null); return; }
             if (parts.Length == 1 && method == "PATCH")
             {
@@ -214,7 +214,7 @@ namespace GoogleStandIn
                 if (!string.IsNullOrEmpty(query["removeParents"])) { file.parents.RemoveAll(p => query["removeParents"].Split(',').Contains(p)); }
                 if (!string.IsNullOrEmpty(query["addParents"])) { file.parents.AddRange(query["addParents"].Split(',').Select(p => Find(p).id)); }
                 Save();
-                Reply(context, 200, ToJson(file));
+                Reply(context, 200, ToJson(file, query["fields"]));
                 return;
             }
             if (parts.Length == 2 && parts[1] == "copy" && method == "POST")
@@ -223,7 +223,7 @@ namespace GoogleStandIn
                 metadata["name"] = metadata["name"] ?? file.name;
                 metadata["parents"] = metadata["parents"] ?? new JArray(file.parents);
                 metadata["mimeType"] = file.mimeType;
-                Reply(context, 200, ToJson(Create(metadata, File.ReadAllBytes(BlobPath(file.id)))));
+                Reply(context, 200, ToJson(Create(metadata, File.ReadAllBytes(BlobPath(file.id))), query["fields"]));
                 return;
             }
             if (parts.Length >= 2 && parts[1] == "permissions")
@@ -266,7 +266,8 @@ namespace GoogleStandIn
             int pageSize = string.IsNullOrEmpty(query["pageSize"]) ? 100 : int.Parse(query["pageSize"]);
             int start = string.IsNullOrEmpty(query["pageToken"]) ? 0 : int.Parse(query["pageToken"]);
             var all = found.ToList();
-            var result = new JObject { ["kind"] = "drive#fileList", ["files"] = new JArray(all.Skip(start).Take(pageSize).Select(ToJson)) };
+            string fields = query["fields"] == null || query["fields"] == "*" ? query["fields"] : Regex.Match(query["fields"], @"files\(([^)]*)\)").Groups[1].Value;
+            var result = new JObject { ["kind"] = "drive#fileList", ["files"] = new JArray(all.Skip(start).Take(pageSize).Select(f => ToJson(f, fields))) };
             if (start + pageSize < all.Count) { result["nextPageToken"] = (start + pageSize).ToString(); }
             Reply(context, 200, result);
         }
@@ -331,7 +332,7 @@ namespace GoogleStandIn
                 uploadMetadata.Remove(id);
                 uploadData.Remove(id);
                 uploadTargets.Remove(id);
-                Reply(context, 200, ToJson(file));
+                Reply(context, 200, ToJson(file, query["fields"]));
                 return;
             }
             if (uploadData[id].Length > 0) { context.Response.AddHeader("Range", "bytes=0-" + (uploadData[id].Length - 1)); }
@@ -396,12 +397,18 @@ namespace GoogleStandIn
 
         // ---------------- helpers ----------------
 
-        static JObject ToJson(DriveFile file)
+        /// <summary>
+        /// The file with the fields asked for, as Drive answers: "id, name" or "*", and kind, id,
+        /// name and mimeType when none are asked for.
+        /// </summary>
+        static JObject ToJson(DriveFile file, string fields)
         {
             var json = JObject.Parse(JsonConvert.SerializeObject(file, jsonSettings));
             json["kind"] = "drive#file";
             if (json["size"] != null) { json["size"] = json["size"].ToString(); }
-            return json;
+            if (fields == "*") { return json; }
+            var names = (fields ?? "kind,id,name,mimeType").Split(',').Select(x => x.Trim()).ToList();
+            return new JObject(json.Properties().Where(x => names.Contains(x.Name)));
         }
 
         static JObject Error(int code, string message)

@@ -57,7 +57,7 @@ namespace SolroNor.Tests
                         firstPass = app.Log;
                         File.WriteAllText(app.Local("Shop/readme.txt"), "changed on this computer");
                         var drive = Drive(google, app);
-                        ChangeInDrive(drive, google.DriveId(AppRun.Version + "Shop/Parts/bracket.prt"), "changed in Drive");
+                        StandIn.ChangeInDrive(drive, google.DriveId(AppRun.Version + "Shop/Parts/bracket.prt"), "changed in Drive");
                         drive.UploadFile(google.DriveId(AppRun.Version + "Shop/Parts"), "cloud.prt", "", false, Encoding.UTF8.GetBytes("only in Drive"));
                         drive.CreateFolder(google.DriveId(AppRun.Version + "Molds"), "Cloud");
                         app.Context.restartMe();
@@ -106,7 +106,7 @@ namespace SolroNor.Tests
                         File.Delete(app.Local("Molds/base.prt"));
                         var drive = Drive(google, app);
                         drive.UploadFile(google.DriveId(AppRun.Version + "Shop/Parts"), "new-there.prt", "", false, Encoding.UTF8.GetBytes("new there"));
-                        ChangeInDrive(drive, google.DriveId(AppRun.Version + "Shop/Parts/bracket.prt"), "changed there, longer");
+                        StandIn.ChangeInDrive(drive, google.DriveId(AppRun.Version + "Shop/Parts/bracket.prt"), "changed there, longer");
                         drive.DeleteFile(google.DriveId(AppRun.Version + "Shop/Parts/Fixtures/jaw.prt"));
                     }),
                     new Step(() => app.Summary.StartsWith("On demand sync last checked in"), () => { }));
@@ -210,19 +210,27 @@ namespace SolroNor.Tests
             {
                 var app = new AppRun(google, email: "owner@example.com");
                 RegKeys.RemoveFromSolroNor("Registered On");
+                // Drive does not answer, so a pass fails: first before any preferences are loaded.
+                var noDrive = google.Config(driveUrl: "http://127.0.0.1:" + Comms.GetRandomUnusedPort());
+                Program.googleConfig = noDrive;
                 app.Run(
-                    app.WhenLogged("Full sync complete", 1, () =>
+                    app.WhenLogged("An error occurred", 1, () =>
                     {
-                        // Drive stops answering, so the next pass fails.
-                        Program.googleConfig = google.Config(driveUrl: "http://127.0.0.1:" + Comms.GetRandomUnusedPort());
+                        Program.googleConfig = google.Config();
                         app.Context.restartMe();
                     }),
-                    app.WhenLogged("An error occurred", 1, () => { }));
+                    app.WhenLogged("Full sync complete", 1, () =>
+                    {
+                        Program.googleConfig = noDrive;
+                        app.Context.restartMe();
+                    }),
+                    app.WhenLogged("An error occurred", 2, () => { }));
 
+                Assert.Contains("Notification sent to .", app.Log);
                 Assert.Equal(new[] { " - New Computer", " - Sync Complete", " - Sync Error" }.Select(x => AppShared.APP_NAME + x),
                     Mails(google).Select(x => (string)x["subject"]));
                 Assert.Equal(new[] { "debug", "sync", "error" }, Mails(google).Select(x => (string)x["type"]));
-                Assert.Contains("Notification sent to owner@example.com.", app.Log.Substring(app.Log.IndexOf("An error occurred")));
+                Assert.Contains("Notification sent to owner@example.com.", app.Log.Substring(app.Log.LastIndexOf("An error occurred")));
                 Assert.True(RegKeys.IsInSolroNor("Last Sync Error"));
             }
         }
@@ -230,11 +238,6 @@ namespace SolroNor.Tests
         private static GoogleDriveActions Drive(StandIn google, AppRun app)
         {
             return new GoogleDriveActions(new GoogleAuth(google.Config(), app.UserPath("scauth.json")).GetAuth());
-        }
-
-        public static void ChangeInDrive(GoogleDriveActions drive, string fileId, string content)
-        {
-            drive.Service.Files.Update(new Google.Apis.Drive.v3.Data.File(), fileId, new MemoryStream(Encoding.UTF8.GetBytes(content)), "text/plain").Upload();
         }
 
         private static List<JObject> Mails(StandIn google)

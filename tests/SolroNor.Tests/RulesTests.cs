@@ -51,11 +51,12 @@ namespace SolroNor.Tests
                 var tracked = new[] { "same.txt", "changed.txt", "deleted.txt" }.Select(name =>
                 {
                     File.WriteAllText(Path.Combine(localFolder, name), name);
-                    var uploaded = drive.UploadFile(cloudFolder, name, "", false, Encoding.UTF8.GetBytes(name));
+                    drive.UploadFile(cloudFolder, name, "", false, Encoding.UTF8.GetBytes(name));
+                    var uploaded = drive.GetFileWithTimestamps(cloudFolder, name);
                     return new CloudSyncFile(new FileInfo(Path.Combine(localFolder, name)),
                         new CloudFileInfo(uploaded.Id, name, uploaded.Size, uploaded.ModifiedTime), cloudFolder);
                 }).ToList();
-                ContextTests.ChangeInDrive(drive, tracked[1].CloudFile.Id, "changed, and longer now");
+                StandIn.ChangeInDrive(drive, tracked[1].CloudFile.Id, "changed, and longer now");
                 drive.DeleteFile(tracked[2].CloudFile.Id);
                 drive.UploadFile(cloudFolder, "new.txt", "", false, Encoding.UTF8.GetBytes("new"));
                 Program.googleConfig = google.Config();

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using DALRITRO.Helpers;
 using DALRITRO.Helpers.Google;
 using DALRITRO.Helpers.Windows;
@@ -87,6 +88,12 @@ namespace SolroNor.Tests
         public string DriveContent(string drivePath)
         {
             return File.ReadAllText(Path.Combine(Store, "blobs", DriveId(drivePath)));
+        }
+
+        /// <summary>New content for a Drive file, as a user's change in Drive: same id, newer time.</summary>
+        public static void ChangeInDrive(GoogleDriveActions drive, string fileId, string content)
+        {
+            drive.Service.Files.Update(new Google.Apis.Drive.v3.Data.File(), fileId, new MemoryStream(Encoding.UTF8.GetBytes(content)), "text/plain").Upload();
         }
 
         public void Dispose()
