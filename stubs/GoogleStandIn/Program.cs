@@ -36,6 +36,14 @@ namespace GoogleStandIn
         public bool starred { get; set; }
     }
 
+    /// <summary>A resumable upload in progress: its metadata, the file it replaces (if any) and the bytes so far.</summary>
+    public class UploadSession
+    {
+        public string Metadata { get; set; }
+        public string TargetId { get; set; }
+        public MemoryStream Data { get; } = new MemoryStream();
+    }
+
     public class Store
     {
         public static Store Current;
@@ -58,9 +66,7 @@ namespace GoogleStandIn
         const string FolderMimeType = "application/vnd.google-apps.folder";
         static string storeDir, email, sub, baseUrl;
         static readonly Dictionary<string, string[]> codes = new Dictionary<string, string[]>();     // code -> challenge, scope
-        static readonly Dictionary<string, string> uploadMetadata = new Dictionary<string, string>();
-        static readonly Dictionary<string, MemoryStream> uploadData = new Dictionary<string, MemoryStream>();
-        static readonly Dictionary<string, string> uploadTargets = new Dictionary<string, string>();
+        static readonly Dictionary<string, UploadSession> uploads = new Dictionary<string, UploadSession>();
         static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings
         {
             NullValueHandling = NullValueHandling.Ignore,
@@ -302,40 +308,37 @@ namespace GoogleStandIn
             {
                 if (fileId != "" && Find(fileId) == null) { Reply(context, 404, Error(404, "File not found: " + fileId + ".")); return; }
                 string uploadId = "u" + Store.Current.nextId++;
-                uploadMetadata[uploadId] = Encoding.UTF8.GetString(body);
-                uploadData[uploadId] = new MemoryStream();
-                uploadTargets[uploadId] = fileId;
+                uploads[uploadId] = new UploadSession { Metadata = Encoding.UTF8.GetString(body), TargetId = fileId };
                 context.Response.AddHeader("Location", baseUrl + "/upload/drive/v3/files?uploadType=resumable&upload_id=" + uploadId);
                 Reply(context, 200, null);
                 return;
             }
             string id = query["upload_id"];
-            if (id == null || !uploadData.ContainsKey(id)) { Reply(context, 404, Error(404, "Upload session not found")); return; }
-            uploadData[id].Write(body, 0, body.Length);
+            if (id == null || !uploads.ContainsKey(id)) { Reply(context, 404, Error(404, "Upload session not found")); return; }
+            var upload = uploads[id];
+            upload.Data.Write(body, 0, body.Length);
             var total = Regex.Match(context.Request.Headers["Content-Range"] ?? "", @"/(\d+)$");
-            if (total.Success && uploadData[id].Length >= long.Parse(total.Groups[1].Value))
+            if (total.Success && upload.Data.Length >= long.Parse(total.Groups[1].Value))
             {
-                var metadata = string.IsNullOrWhiteSpace(uploadMetadata[id]) ? new JObject() : JObject.Parse(uploadMetadata[id]);
-                DriveFile file = Find(uploadTargets[id]);
+                var metadata = string.IsNullOrWhiteSpace(upload.Metadata) ? new JObject() : JObject.Parse(upload.Metadata);
+                DriveFile file = Find(upload.TargetId);
                 if (file == null)
                 {
-                    file = Create(metadata, uploadData[id].ToArray());
+                    file = Create(metadata, upload.Data.ToArray());
                 }
                 else
                 {
                     file.name = (string)metadata["name"] ?? file.name;
-                    file.size = uploadData[id].Length;
+                    file.size = upload.Data.Length;
                     file.modifiedTime = DateTime.UtcNow;
-                    File.WriteAllBytes(BlobPath(file.id), uploadData[id].ToArray());
+                    File.WriteAllBytes(BlobPath(file.id), upload.Data.ToArray());
                     Save();
                 }
-                uploadMetadata.Remove(id);
-                uploadData.Remove(id);
-                uploadTargets.Remove(id);
+                uploads.Remove(id);
                 Reply(context, 200, ToJson(file, query["fields"]));
                 return;
             }
-            if (uploadData[id].Length > 0) { context.Response.AddHeader("Range", "bytes=0-" + (uploadData[id].Length - 1)); }
+            if (upload.Data.Length > 0) { context.Response.AddHeader("Range", "bytes=0-" + (upload.Data.Length - 1)); }
             Reply(context, 308, null);
         }
 
