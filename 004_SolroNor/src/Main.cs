@@ -54,17 +54,23 @@ namespace SolroNor
     private void pauseToolStripMenuItem_Click(object sender, EventArgs e)
     {
       Program.appContext.pauseMe();
-      pauseToolStripMenuItem.Visible = false;
-      restartToolStripMenuItem.Visible = false;
-      resumeToolStripMenuItem.Visible = true;
+      showPaused(true);
     }
 
     private void resumeToolStripMenuItem_Click(object sender, EventArgs e)
     {
       Program.appContext.resumeMe();
-      resumeToolStripMenuItem.Visible = false;
-      pauseToolStripMenuItem.Visible = true;
-      restartToolStripMenuItem.Visible = true;
+      showPaused(false);
+    }
+
+    /// <summary>
+    /// While paused the menu offers Resume in place of Pause and Restart, as the tray menu does.
+    /// </summary>
+    private void showPaused(bool paused)
+    {
+      pauseToolStripMenuItem.Visible = !paused;
+      restartToolStripMenuItem.Visible = !paused;
+      resumeToolStripMenuItem.Visible = paused;
     }
 
     private void restartToolStripMenuItem_Click(object sender, EventArgs e)
