@@ -24,14 +24,12 @@ namespace SolroNor.Tests
     public sealed class AppRun
     {
         public const string Version = "SolroNor/Version: IxraRix2019/";
-        public readonly StandIn Google;
         public readonly string Install = StandIn.NewFolder();
         public readonly string Projects = StandIn.NewFolder();
         public readonly List<Exception> Errors = new List<Exception>();
 
         public AppRun(StandIn google, bool signedIn = true, string email = null)
         {
-            Google = google;
             Directory.CreateDirectory(Path.Combine(Install, "User"));
             Directory.CreateDirectory(Path.Combine(Install, "Logs"));
             foreach (var file in new[] { "Shop/readme.txt", "Shop/Programs/op10.nc", "Shop/Parts/bracket.prt", "Shop/Parts/Fixtures/jaw.prt",
