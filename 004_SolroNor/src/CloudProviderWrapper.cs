@@ -426,6 +426,7 @@ namespace SolroNor
         fsDEST.Close();
 
         // Set the last download time to the last modification time in Google for this file
+        System.IO.File.SetLastWriteTime(filePath, file.CloudFile.LastModDate.Value);
         file.RecordSyncFromCloud(filePath, msSRC.Length, file.CloudFile.LastModDate);
         msSRC.Close();
 

@@ -343,10 +343,10 @@ namespace SolroNor
               {
                 output(credentialsResult.Details);
               }
-              // Show the sign in or signed in menu items
-              DisplayAuthentication(!isAuthorized);
             }
           }
+          // Show the sign in or signed in menu items
+          DisplayAuthentication(!isAuthorized);
           success = isAuthorized;
           if (success)
           {
@@ -696,11 +696,10 @@ namespace SolroNor
     {
       // Load user preferences
       userPreferences = FormPreferences.GetPreferences();
-      // When no email is stored, the signed-in account's email is saved. userPreferences keeps the
-      // empty value for this pass, because it is not reloaded.
+      // When no email is stored, the signed-in account's email is saved and used from this pass on.
       if (string.IsNullOrEmpty(userPreferences.notificationEmail))
       {
-        FormPreferences.UpdatePreferences(new SCPref()
+        FormPreferences.UpdatePreferences(userPreferences = new SCPref()
         {
           delay = userPreferences.delay,
           // Use notificationEmail to display errors about run app status errors to the end user efficiently
@@ -1065,27 +1064,29 @@ namespace SolroNor
     // Re-usable helper method for agents
     private void DownloadFromCloud(CloudSyncFile csf)
     {
-      // The path is built from the cloud name, so a file renamed in the cloud is recorded under
-      // its new name, while the bytes are written to the old local path.
+      // The path is built from the cloud name, so a file renamed in the cloud is renamed on disk
+      // before its bytes are written.
       string fullPath = Path.Combine(
                 csf.LocalFile.Folder,
                 csf.CloudFile.Name
               );
 
       MemoryStream cloudFileMS = CloudProvider.DownloadFile(csf.CloudFile.Id);
+      if (fullPath != csf.LocalFile.FullName) File.Move(csf.LocalFile.FullName, fullPath);
 
       // Reset the local file
-      FileStream fs = new FileStream(csf.LocalFile.FullName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+      FileStream fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
       fs.SetLength(0);
       fs.Close();
 
       // Copy back to the file      
-      fs = new FileStream(csf.LocalFile.FullName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+      fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
       cloudFileMS.Position = 0;
       cloudFileMS.CopyTo(fs);
       fs.Close();
 
-      // Record sync
+      // Record sync with the file's time set to the last modification time in Google
+      File.SetLastWriteTime(fullPath, csf.CloudFile.LastModDate.Value);
       csf.RecordSyncFromCloud(fullPath, cloudFileMS.Length, csf.CloudFile.LastModDate);
 
       cloudFileMS.Close();

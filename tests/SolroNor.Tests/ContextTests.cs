@@ -25,12 +25,22 @@ namespace SolroNor.Tests
             {
                 var app = new AppRun(google, signedIn: false);
                 RegKeys.RemoveFromSolroNor("Registered On");
+                string[] menuSignedOut = null;
+                bool mainMenuSignedOut = false;
                 app.Run(
                     AppRun.Answer(DialogResult.Cancel),
-                    app.WhenLogged("Backup to cloud was canceled", 1, () => app.Context.signIn()),
+                    app.WhenLogged("Backup to cloud was canceled", 1, () =>
+                    {
+                        menuSignedOut = Menu(app);
+                        mainMenuSignedOut = app.Context.FormMain.signInToolStripMenuItem.Available
+                            && !app.Context.FormMain.logoutToolStripMenuItem.Available && !app.Context.FormMain.pauseToolStripMenuItem.Available;
+                        app.Context.signIn();
+                    }),
                     AppRun.Answer(DialogResult.OK),
                     app.WhenLogged("Full sync complete", 1, () => { }));
 
+                Assert.Equal(new[] { "Open", "Sign In", "Restart", "Exit" }, menuSignedOut);
+                Assert.True(mainMenuSignedOut);
                 var auth = AppShared.ReadJsonFromFile<SCAuth>(app.UserPath("scauth.json"));
                 Assert.Equal(StandIn.Email, auth.email);
                 Assert.NotEqual(auth.access_token, auth.access_token_safe);
@@ -49,11 +59,11 @@ namespace SolroNor.Tests
                 var app = new AppRun(google, email: "owner@example.com");
                 string[] menu = null;
                 string firstPass = null;
+                string cloudOnlyId = null;
                 app.Run(
-                    new Step(() => true, () => menu = app.Field<NotifyIcon>("notifyIcon").ContextMenuStrip.Items.Cast<ToolStripItem>()
-                        .Where(x => x.Available && !(x is ToolStripSeparator)).Select(x => x.Text).ToArray()),
                     app.WhenLogged("Full sync complete", 1, () =>
                     {
+                        menu = Menu(app);
                         firstPass = app.Log;
                         File.WriteAllText(app.Local("Shop/readme.txt"), "changed on this computer");
                         var drive = Drive(google, app);
@@ -62,9 +72,10 @@ namespace SolroNor.Tests
                         drive.CreateFolder(google.DriveId(AppRun.Version + "Molds"), "Cloud");
                         app.Context.restartMe();
                     }),
-                    app.WhenLogged("Full sync complete", 2, () => { }));
+                    app.WhenLogged("Full sync complete", 2, () => cloudOnlyId = google.DriveId(AppRun.Version + "Shop/Parts/cloud.prt")),
+                    new Step(() => app.Summary.StartsWith("On demand sync last checked in"), () => { }));
 
-                Assert.Equal(new[] { "Open", "Sign In", "Logout", "Pause", "Restart", "Exit" }, menu);
+                Assert.Equal(new[] { "Open", "Logout", "Pause", "Restart", "Exit" }, menu);
                 Assert.Contains("The sync completed in ", firstPass);
                 Assert.Contains("8 folders (8 new, 0 synced to cloud, 0 synced from cloud, 0 skipped, 0 errors) and "
                     + "7 files (7 new, 0 synced to cloud, 0 synced from cloud, 0 skipped, 0 errors) were synchronzied with the cloud.", firstPass);
@@ -79,6 +90,8 @@ namespace SolroNor.Tests
                 Assert.Equal("changed on this computer", google.DriveContent(AppRun.Version + "Shop/readme.txt"));
                 Assert.Equal("changed in Drive", File.ReadAllText(app.Local("Shop/Parts/bracket.prt")));
                 Assert.Equal("only in Drive", File.ReadAllText(app.Local("Shop/Parts/cloud.prt")));
+                // Brought down, it is not sent up again by the on-demand pass.
+                Assert.Equal(cloudOnlyId, google.DriveId(AppRun.Version + "Shop/Parts/cloud.prt"));
                 Assert.True(Directory.Exists(app.Local("Molds/Cloud")));
                 Assert.Equal(localFiles, AppShared.ReadJsonFromFile<List<CloudSyncFile>>(app.UserPath("scfiles.json")).Select(x => x.LocalFile.FullName).OrderBy(x => x));
 
@@ -93,11 +106,14 @@ namespace SolroNor.Tests
         }
 
         [Fact]
-        public void OnDemandSync_BringsNewChangedAndDeletedFilesAcrossBothWays()
+        public void OnDemandSync_BringsNewChangedRenamedAndDeletedFilesAcrossBothWays_AndLeavesWhatCameDown()
         {
             using (var google = new StandIn())
             {
                 var app = new AppRun(google);
+                string firstCheck = null;
+                string[] cameDown = { "Shop/Parts/new-there.prt", "Shop/Parts/bracket.prt", "Molds/Cavity/Inserts/insert-2.prt" };
+                string[] idsAfterFirstCheck = null;
                 app.Run(
                     app.WhenLogged("Full sync complete", 1, () =>
                     {
@@ -108,8 +124,20 @@ namespace SolroNor.Tests
                         drive.UploadFile(google.DriveId(AppRun.Version + "Shop/Parts"), "new-there.prt", "", false, Encoding.UTF8.GetBytes("new there"));
                         StandIn.ChangeInDrive(drive, google.DriveId(AppRun.Version + "Shop/Parts/bracket.prt"), "changed there, longer");
                         drive.DeleteFile(google.DriveId(AppRun.Version + "Shop/Parts/Fixtures/jaw.prt"));
+                        drive.RenameFile(google.DriveId(AppRun.Version + "Molds/Cavity/Inserts/insert.prt"), "insert-2.prt");
                     }),
-                    new Step(() => app.Summary.StartsWith("On demand sync last checked in"), () => { }));
+                    new Step(() => app.Summary.StartsWith("On demand sync last checked in"), () =>
+                    {
+                        firstCheck = app.Summary;
+                        idsAfterFirstCheck = cameDown.Select(x => google.DriveId(AppRun.Version + x)).ToArray();
+                    }),
+                    new Step(() => app.Summary.StartsWith("On demand sync last checked in") && app.Summary != firstCheck, () => { }));
+
+                // A pass later, what came down has not been sent up again, and the rename stands.
+                Assert.Equal(idsAfterFirstCheck, cameDown.Select(x => google.DriveId(AppRun.Version + x)));
+                Assert.Equal("content of Molds/Cavity/Inserts/insert.prt", File.ReadAllText(app.Local("Molds/Cavity/Inserts/insert-2.prt")));
+                Assert.False(File.Exists(app.Local("Molds/Cavity/Inserts/insert.prt")));
+                Assert.Null(google.DriveId(AppRun.Version + "Molds/Cavity/Inserts/insert.prt"));
 
                 Assert.Equal("new there", File.ReadAllText(app.Local("Shop/Parts/new-there.prt")));
                 Assert.Equal("changed there, longer", File.ReadAllText(app.Local("Shop/Parts/bracket.prt")));
@@ -204,11 +232,11 @@ namespace SolroNor.Tests
         }
 
         [Fact]
-        public void Notifications_NewComputerOnTheFirstRun_AndSyncErrorWhenAPassFails()
+        public void Notifications_NewComputerOnTheFirstRun_ToTheAccountWithNoPreferences_AndSyncErrorWhenAPassFails()
         {
             using (var google = new StandIn())
             {
-                var app = new AppRun(google, email: "owner@example.com");
+                var app = new AppRun(google);
                 RegKeys.RemoveFromSolroNor("Registered On");
                 // Drive does not answer, so a pass fails: first before any preferences are loaded.
                 var noDrive = google.Config(driveUrl: "http://127.0.0.1:" + Comms.GetRandomUnusedPort());
@@ -230,7 +258,9 @@ namespace SolroNor.Tests
                 Assert.Equal(new[] { " - New Computer", " - Sync Complete", " - Sync Error" }.Select(x => AppShared.APP_NAME + x),
                     Mails(google).Select(x => (string)x["subject"]));
                 Assert.Equal(new[] { "debug", "sync", "error" }, Mails(google).Select(x => (string)x["type"]));
-                Assert.Contains("Notification sent to owner@example.com.", app.Log.Substring(app.Log.LastIndexOf("An error occurred")));
+                // With no scpref.json, the account's address saved on the first full pass takes every notice from then on.
+                Assert.All(Mails(google), x => Assert.Equal(StandIn.Email, (string)x["recipient"]));
+                Assert.Contains("Notification sent to " + StandIn.Email + ".", app.Log.Substring(app.Log.LastIndexOf("An error occurred")));
                 Assert.True(RegKeys.IsInSolroNor("Last Sync Error"));
             }
         }
@@ -238,6 +268,12 @@ namespace SolroNor.Tests
         private static GoogleDriveActions Drive(StandIn google, AppRun app)
         {
             return new GoogleDriveActions(new GoogleAuth(google.Config(), app.UserPath("scauth.json")).GetAuth());
+        }
+
+        private static string[] Menu(AppRun app)
+        {
+            return app.Field<NotifyIcon>("notifyIcon").ContextMenuStrip.Items.Cast<ToolStripItem>()
+                .Where(x => x.Available && !(x is ToolStripSeparator)).Select(x => x.Text).ToArray();
         }
 
         private static List<JObject> Mails(StandIn google)
