@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
@@ -85,10 +86,9 @@ namespace DALRITRO.Helpers.Windows
                 }
             }
 
-            // Removes any path that contains another path of the same version, e.g. C:\Data\Sub is
-            // dropped when C:\Data is listed; the match is by substring, so C:\Data2 is dropped
-            // too.
-            foreach (var item in retValue.Where(x => retValue.Where(y => (x.Version == y.Version) && (x.FullPath != y.FullPath) && (x.FullPath.Contains(y.FullPath))).Any()).ToList())
+            // Removes any path that lies inside another path of the same version, e.g. C:\Data\Sub is
+            // dropped when C:\Data is listed, while its sibling C:\Data2 stays.
+            foreach (var item in retValue.Where(x => retValue.Where(y => (x.Version == y.Version) && (x.FullPath != y.FullPath) && (x.FullPath.StartsWith(y.FullPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))).Any()).ToList())
             {
                 retValue.Remove(item);
             }
@@ -153,9 +153,8 @@ namespace DALRITRO.Helpers.Windows
         public static string GetFromRegistry(RegKeyType regKeyType, string rootKey, string keyValueName)
         {
             registryKeyType = regKeyType;
-            // Opened writable although only read; a missing key makes OpenSubKey return null and
-            // this line throw.
-            var regValue = registryKey.OpenSubKey(rootKey, true).GetValue(keyValueName);
+            // Opened writable although only read; a missing key gives no value.
+            var regValue = registryKey.OpenSubKey(rootKey, true)?.GetValue(keyValueName);
 
             if (regValue == null) { return string.Empty; }
 
@@ -307,11 +306,11 @@ namespace DALRITRO.Helpers.Windows
 
         public static string GetDefaultBrowserPath()
         {
-            // Reads the per-user http association; the UserChoice key must exist or the next line
-            // throws.
+            // Reads the per-user http association; without the UserChoice key there is no default
+            // browser.
             var defaultBrowserProgrammaticIdiRegKey = Registry.CurrentUser.OpenSubKey(DefaultBrowserRootKey, false);
 
-            var defaultBrowserProgrammaticIdiRegKeyValue = defaultBrowserProgrammaticIdiRegKey.GetValue("ProgId");
+            var defaultBrowserProgrammaticIdiRegKeyValue = defaultBrowserProgrammaticIdiRegKey?.GetValue("ProgId");
 
             if (defaultBrowserProgrammaticIdiRegKeyValue == null) 
             { 
@@ -322,7 +321,7 @@ namespace DALRITRO.Helpers.Windows
             // ProgId names a class under HKCR whose shell\open\command default value holds the
             // launch command.
             var defaultBrowserExePathRegKey = defaultBrowserProgrammaticIdiRegKeyValue.ToString() + @"\shell\open\command";
-            var browserExePathValue = Registry.ClassesRoot.OpenSubKey(defaultBrowserExePathRegKey).GetValue(null);
+            var browserExePathValue = Registry.ClassesRoot.OpenSubKey(defaultBrowserExePathRegKey)?.GetValue(null);
 
             if (browserExePathValue == null)
             {
@@ -333,8 +332,8 @@ namespace DALRITRO.Helpers.Windows
 
             var value = browserExePathValue.ToString();
             // Takes the text between the first pair of quotes, e.g. "C:\b\x.exe" -v gives
-            // C:\b\x.exe; an unquoted command has no index 1 and throws.
-            var browserPath = value.Split(charsToSplitOn)[1];
+            // C:\b\x.exe; an unquoted command gives its first word, e.g. C:\b\x.exe -v gives C:\b\x.exe.
+            var browserPath = value.StartsWith("\"") ? value.Split(charsToSplitOn)[1] : value.Split(' ')[0];
 
             return browserPath;
         }

@@ -115,10 +115,10 @@ namespace DALRITRO.Helpers.Windows
             // - the encrypted cipher content 
 
 
-            using (FileStream fsOut = new FileStream(Path.ChangeExtension(file.FullName, ".enc"), FileMode.Create))
+            using (FileStream fsOut = new FileStream(file.FullName + ".enc", FileMode.Create))
             {
-                // The output replaces the extension with .enc, so a.txt and a.doc both map to
-                // a.enc and overwrite each other.
+                // The output adds .enc to the whole name, so a.txt and a.doc give a.txt.enc and
+                // a.doc.enc, and a.enc gives a.enc.enc without touching its source.
                 fsOut.Write(LenK, 0, 4);
                 fsOut.Write(LenIV, 0, 4);
                 fsOut.Write(keyEncrypted, 0, lKey);

@@ -105,9 +105,8 @@ namespace DALRITRO.Helpers
         {
             get
             {
-                // A missing local write time makes this comparison false. LocalFile must not be
-                // null when CloudFile has a date.
-                if (this.CloudFile != null && this.CloudFile.LastModDate.HasValue && this.CloudFile.LastModDate < this.LocalFile.LastWriteTime) return true;
+                // A missing local file or write time makes this comparison false.
+                if (this.CloudFile != null && this.CloudFile.LastModDate.HasValue && this.CloudFile.LastModDate < this.LocalFile?.LastWriteTime) return true;
                 if (this.IsNewLocalFile) return true;
                 return false;
             }
@@ -118,7 +117,7 @@ namespace DALRITRO.Helpers
         {
             get
             {
-                if (this.CloudFile != null && this.CloudFile.LastModDate.HasValue && this.CloudFile.LastModDate > this.LocalFile.LastWriteTime) return true;
+                if (this.CloudFile != null && this.CloudFile.LastModDate.HasValue && this.CloudFile.LastModDate > this.LocalFile?.LastWriteTime) return true;
                 if (this.IsNewCloudFile) return true;
                 return false;
             }

@@ -16,7 +16,7 @@ namespace DALRITRO.Helpers
                 return GetRandomUnusedPort();
         }
 
-        public static int GetDevPort() { return 98765; }
+        public static int GetDevPort() { return 9876; }
 
         public static int GetRandomUnusedPort()
         {

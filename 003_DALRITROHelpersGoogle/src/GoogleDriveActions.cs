@@ -1,4 +1,6 @@
+using Google.Apis.Download;
 using Google.Apis.Drive.v3;
+using Google.Apis.Upload;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -117,11 +119,8 @@ namespace DALRITRO.Helpers.Google
 
             if (includeFiles)
             {
-                var listRequest = Service.Files.List();
-                // Only the first page of the listing is read here, so children beyond it are not
-                // copied.
-                listRequest.Q = "parents in '" + FolderId + "'" + (!IncludeTrashed ? " and trashed=false" : String.Empty);
-                var listResult = listRequest.Execute();
+                // Every page of the listing is read, so all children are copied.
+                var listResult = GetSyncFileInfo(FolderId);
 
                 foreach (var file in listResult.Files)
                 {
@@ -147,9 +146,7 @@ namespace DALRITRO.Helpers.Google
 
             var folder = this.CreateFolder(ParentId, result.Name);
 
-            var listRequest = Service.Files.List();
-            listRequest.Q = "parents in '" + FolderId + "'" + (!IncludeTrashed ? " and trashed=false" : String.Empty);
-            var listResult = listRequest.Execute();
+            var listResult = GetSyncFileInfo(FolderId);
 
 
             // Only direct children whose Id is in IncludeFileIds are copied; a listed subfolder is
@@ -231,8 +228,9 @@ namespace DALRITRO.Helpers.Google
         {
             System.IO.MemoryStream fileContent = new MemoryStream();
             // The stream is left positioned at its end after the download; callers reading it must
-            // rewind first.
-            Service.Files.Get(FileId).DownloadWithStatus(fileContent);
+            // rewind first. A failed download throws rather than hand back partial content.
+            var progress = Service.Files.Get(FileId).DownloadWithStatus(fileContent);
+            if (progress.Status == DownloadStatus.Failed) { throw progress.Exception; }
             return fileContent;
         }
 
@@ -256,20 +254,22 @@ namespace DALRITRO.Helpers.Google
             MemoryStream stream = new MemoryStream(FileContents);
             var request = Service.Files.Create(fileMetadata, stream, MimeType);
             request.SupportsAllDrives = true;
-            request.Upload();
+            // A failed upload throws, so no caller takes it for an uploaded file.
+            var progress = request.Upload();
+            if (progress.Status == UploadStatus.Failed) { throw progress.Exception; }
             var file = request.ResponseBody;
             return file;
         }
 
         /// <summary>
-        /// Update - deletes the existing file and uploads the new contents
+        /// Update - uploads the new contents and deletes the existing file
         /// </summary>
         public global::Google.Apis.Drive.v3.Data.File UpdateFile(string ParentId, string FileId, string Name, string MimeType, bool AddToStarred, byte[] FileContents)
         {
-            // The old file is deleted before the upload, so a failed upload leaves neither copy,
-            // and the new file gets a new Id.
-            var deleteResponse = DeleteFile(FileId);
+            // The old file is deleted only after the upload, so a failed upload leaves it in place;
+            // the new file gets a new Id.
             var updatedFile = UploadFile(ParentId, Name, MimeType, AddToStarred, FileContents);
+            var deleteResponse = DeleteFile(FileId);
             return updatedFile;
         }
 
@@ -279,11 +279,17 @@ namespace DALRITRO.Helpers.Google
             listRequest.Q = "parents in '" + ParentId + "'" + (!IncludeTrashed ? " and trashed=false" : String.Empty);
             if (UseDefaultFileFields)
             {
-                listRequest.Fields = this.DefaultFileFields;
+                // A list answers with files, so the file fields go inside files(...).
+                listRequest.Fields = "nextPageToken, files(" + this.DefaultFileFields + ")";
             }
             var listResult = listRequest.Execute();
-            // Name match is exact and case-sensitive; with duplicates the first listed wins. Only
-            // the first page is searched.
+            // Name match is exact and case-sensitive; with duplicates the first listed wins. Pages
+            // are read until one holds a match.
+            while (!listResult.Files.Any(x => x.Name == Name) && !String.IsNullOrEmpty(listResult.NextPageToken))
+            {
+                listRequest.PageToken = listResult.NextPageToken;
+                listResult = listRequest.Execute();
+            }
             return (listResult.Files.Where(x => x.Name == Name).FirstOrDefault() ?? new global::Google.Apis.Drive.v3.Data.File());
         }
 
@@ -385,6 +391,7 @@ namespace DALRITRO.Helpers.Google
                 MimeType = "application/pdf"
             };
 
+            global::Google.Apis.Drive.v3.Data.File theFile;
             using (MemoryStream stream = new MemoryStream())
             {
                 stream.Write(Contents, 0, Contents.Length);
@@ -392,12 +399,13 @@ namespace DALRITRO.Helpers.Google
                 stream.Position = 0;
                 var request = Service.Files.Create(fileMetadata, stream, "application/pdf");
                 request.SupportsAllDrives = true;
-                request.Upload();
+                var progress = request.Upload();
+                if (progress.Status == UploadStatus.Failed) { throw progress.Exception; }
+                theFile = request.ResponseBody;
             }
 
-            // The upload's response is not used; the file is looked up again by name, so a
-            // same-named sibling may be returned instead.
-            var theFile = GetFile(ParentId, Name, false);
+            // The upload's response names the new file, so a same-named sibling is never returned
+            // in its place.
             var returnFile = GetFile(theFile.Id);
             return returnFile; ;
         }

@@ -272,8 +272,10 @@ namespace SolroNor
       switch (ProviderType)
       {
         case Types.GoogleDrive:
+          // The old file is deleted only once the new contents are uploaded.
+          CloudFileInfo uploadedFile = UploadGoogleFile(prmParentId, prmName, prmFileContents);
           DeleteGoogleFile(prmFileId);
-          return UploadGoogleFile(prmParentId, prmName, prmFileContents);
+          return uploadedFile;
         case Types.MicrosoftOneDrive:
           return null;
         default:
@@ -415,15 +417,17 @@ namespace SolroNor
         MemoryStream msSRC = gda.DownloadFile(file.CloudFile.Id);
 
         // These two lines create the file if it does not exist or clear file if it does.
-        FileStream fsDEST = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-        fsDEST.SetLength(0);
-        fsDEST.Close();
+        using (FileStream fsDEST = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+        {
+          fsDEST.SetLength(0);
+        }
 
         // reopen and move the file pointer to the start. Copy downloaded file contents.
-        fsDEST = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-        msSRC.Position = 0;
-        msSRC.CopyTo(fsDEST);
-        fsDEST.Close();
+        using (FileStream fsDEST = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+        {
+          msSRC.Position = 0;
+          msSRC.CopyTo(fsDEST);
+        }
 
         // Set the last download time to the last modification time in Google for this file
         System.IO.File.SetLastWriteTime(filePath, file.CloudFile.LastModDate.Value);

@@ -153,6 +153,8 @@ namespace SolroNor
     }
     private BackgroundWorker worker;
     private ManualResetEvent pause;
+    // The UI thread's context: the worker hands it what touches the menus and forms.
+    private SynchronizationContext uiContext;
     private Main _formMain;
     public Main FormMain
     {
@@ -277,6 +279,7 @@ namespace SolroNor
       notifyIcon.ContextMenuStrip.Items.Add(tsbRestart);
       notifyIcon.ContextMenuStrip.Items.Add(new ToolStripSeparator());
       notifyIcon.ContextMenuStrip.Items.Add("Exit", null, exitItem_Click);
+      uiContext = SynchronizationContext.Current;
       BackupStatus = new BackupStatus();
       // The event starts signaled, so the worker runs until Pause resets it.
       pause = new ManualResetEvent(true);
@@ -341,12 +344,12 @@ namespace SolroNor
               isAuthorized = credentialsResult.IsSuccess;
               if (!isAuthorized)
               {
-                output(credentialsResult.Details);
+                worker.ReportProgress(0, credentialsResult.Details);
               }
             }
           }
-          // Show the sign in or signed in menu items
-          DisplayAuthentication(!isAuthorized);
+          // Show the sign in or signed in menu items, on the UI thread that owns them
+          uiContext.Send(x => DisplayAuthentication(!isAuthorized), null);
           success = isAuthorized;
           if (success)
           {
@@ -846,7 +849,7 @@ namespace SolroNor
           // number of levels deep into the file path
           var findNestedChildrenInActivePaths = LocalBackupPaths
               .Where(x => 
-              subfolder.FullName.Contains(x.FullPath)
+              subfolder.FullName.StartsWith(x.FullPath + Path.DirectorySeparatorChar)
               && subfolder.FullName != x.FullPath
               && x.Level == Program.appContext.MaxPathLevels
               && x.IsActive
@@ -924,12 +927,13 @@ namespace SolroNor
         {
           // Previously, this block was using File.WriteAllBytes(csf.LocalFile.FullName, cloudFileMS.ToArray());
           // Turns out that method does not edit properties like creationtime or lastmodified date
-          FileStream fs = new FileStream(cloudSyncFile.LocalFile.FullName, FileMode.Open, FileAccess.ReadWrite);
-          fs.SetLength(0);
-          // This is required for Copy To
-          cloudFileMS.Position = 0;
-          cloudFileMS.CopyTo(fs);
-          fs.Close();
+          using (FileStream fs = new FileStream(cloudSyncFile.LocalFile.FullName, FileMode.Open, FileAccess.ReadWrite))
+          {
+            fs.SetLength(0);
+            // This is required for Copy To
+            cloudFileMS.Position = 0;
+            cloudFileMS.CopyTo(fs);
+          }
           output = "synced from Cloud";
           cloudSyncFile.RecordSyncFromCloud(new FileInfo(cloudSyncFile.LocalFile.FullName));
         }
@@ -1075,15 +1079,17 @@ namespace SolroNor
       if (fullPath != csf.LocalFile.FullName) File.Move(csf.LocalFile.FullName, fullPath);
 
       // Reset the local file
-      FileStream fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-      fs.SetLength(0);
-      fs.Close();
+      using (FileStream fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+      {
+        fs.SetLength(0);
+      }
 
       // Copy back to the file      
-      fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-      cloudFileMS.Position = 0;
-      cloudFileMS.CopyTo(fs);
-      fs.Close();
+      using (FileStream fs = new FileStream(fullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+      {
+        cloudFileMS.Position = 0;
+        cloudFileMS.CopyTo(fs);
+      }
 
       // Record sync with the file's time set to the last modification time in Google
       File.SetLastWriteTime(fullPath, csf.CloudFile.LastModDate.Value);

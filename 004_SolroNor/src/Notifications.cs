@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.IO;
 using DALRITRO.Helpers;
+using Newtonsoft.Json;
 using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace SolroNor
@@ -84,16 +85,18 @@ namespace SolroNor
         httpWebRequest.ContentType = "application/json";
         httpWebRequest.Method = "POST";
 
+        // Each value is written as an escaped JSON string, so quotes, backslashes and line breaks
+        // in the text keep the request valid.
         string json = "{" +
-          "\"recipient\": \"" + this.email + "\"," +
-          "\"subject\": \"" + this.subject + "\"," +
-          "\"body\": \"" + this.body + "\"," +
-          "\"type\": \"" + Enum.GetName(typeof(Notifications.NotificationType), this.type).ToLower() + "\"," +
-          "\"pass\": \"" + serviceKey + "\"," +
-          "\"ver\": \"" + serviceVersion + "\"," +
-          "\"computer\": \"" + System.Environment.MachineName + "\"," +
-          "\"user\": \"" + System.Environment.UserName + "\"," +
-          "\"windows\": \"" + System.Environment.OSVersion?.ToString() + "\"" +
+          "\"recipient\": " + JsonConvert.ToString(this.email) + "," +
+          "\"subject\": " + JsonConvert.ToString(this.subject) + "," +
+          "\"body\": " + JsonConvert.ToString(this.body) + "," +
+          "\"type\": " + JsonConvert.ToString(Enum.GetName(typeof(Notifications.NotificationType), this.type).ToLower()) + "," +
+          "\"pass\": " + JsonConvert.ToString(serviceKey) + "," +
+          "\"ver\": " + JsonConvert.ToString(serviceVersion) + "," +
+          "\"computer\": " + JsonConvert.ToString(System.Environment.MachineName) + "," +
+          "\"user\": " + JsonConvert.ToString(System.Environment.UserName) + "," +
+          "\"windows\": " + JsonConvert.ToString(System.Environment.OSVersion?.ToString()) +
         "}";
 
         using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))

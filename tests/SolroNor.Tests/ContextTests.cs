@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using DALRITRO.Helpers;
 using DALRITRO.Helpers.Google;
@@ -27,7 +28,15 @@ namespace SolroNor.Tests
                 RegKeys.RemoveFromSolroNor("Registered On");
                 string[] menuSignedOut = null;
                 bool mainMenuSignedOut = false;
+                Thread uiThread = null;
+                var menuThreads = new List<Thread>();
                 app.Run(
+                    new Step(() => true, () =>
+                    {
+                        uiThread = Thread.CurrentThread;
+                        app.Context.FormMain.signInToolStripMenuItem.VisibleChanged += (s, e) => menuThreads.Add(Thread.CurrentThread);
+                        app.Field<NotifyIcon>("notifyIcon").ContextMenuStrip.Items["SignIn"].VisibleChanged += (s, e) => menuThreads.Add(Thread.CurrentThread);
+                    }),
                     AppRun.Answer(DialogResult.Cancel),
                     app.WhenLogged("Backup to cloud was canceled", 1, () =>
                     {
@@ -41,6 +50,9 @@ namespace SolroNor.Tests
 
                 Assert.Equal(new[] { "Open", "Sign In", "Restart", "Exit" }, menuSignedOut);
                 Assert.True(mainMenuSignedOut);
+                // The worker has the menus changed on the UI thread that owns them.
+                Assert.NotEmpty(menuThreads);
+                Assert.All(menuThreads, x => Assert.Same(uiThread, x));
                 var auth = AppShared.ReadJsonFromFile<SCAuth>(app.UserPath("scauth.json"));
                 Assert.Equal(StandIn.Email, auth.email);
                 Assert.NotEqual(auth.access_token, auth.access_token_safe);
@@ -262,6 +274,12 @@ namespace SolroNor.Tests
                 Assert.All(Mails(google), x => Assert.Equal(StandIn.Email, (string)x["recipient"]));
                 Assert.Contains("Notification sent to " + StandIn.Email + ".", app.Log.Substring(app.Log.LastIndexOf("An error occurred")));
                 Assert.True(RegKeys.IsInSolroNor("Last Sync Error"));
+
+                // Quotes, backslashes and line breaks in a notice reach the service as written.
+                new Notifications(Notifications.NotificationType.Error, StandIn.Email, "Error in \"Op B\"",
+                    new[] { @"C:\Projects\Op ""B""", "line one\nline two" }, new[] { "<p>" }, false).Send();
+                Assert.Equal(new[] { "Error in \"Op B\"", "<p>C:\\Projects\\Op \"B\"</p><p>line one\nline two</p>" },
+                    new[] { (string)Mails(google).Last()["subject"], (string)Mails(google).Last()["body"] });
             }
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using DALRITRO.Helpers;
 using DALRITRO.Helpers.Google;
@@ -35,6 +37,10 @@ namespace SolroNor.Tests
                 Assert.Equal(StandIn.Email, loaded.Email);
                 Assert.Equal("root", new GoogleDriveActions(loaded).GetFolder("root").Id);
             }
+            // Under a debugger the sign-in listens on a fixed port, which must be one a listener can take.
+            var devListener = new TcpListener(IPAddress.Loopback, Comms.GetDevPort());
+            devListener.Start();
+            devListener.Stop();
         }
 
         [Fact]
@@ -111,6 +117,39 @@ namespace SolroNor.Tests
         }
 
         [Fact]
+        public void GoogleDriveActions_FindAndCopyPastTheFirstPage_KeepTheOldFileWhenAnUpdateFails_AndThrowOnFailedTransfers()
+        {
+            using (var google = new StandIn())
+            {
+                string authPath = Path.Combine(StandIn.NewFolder(), "scauth.json");
+                var drive = new GoogleDriveActions(google.SignIn(authPath));
+                string root = drive.GetFolder("root").Id;
+                var big = drive.CreateFolder(root, "Big");
+                var first = drive.UploadFile(big.Id, "part-000.txt", "", false, Encoding.UTF8.GetBytes("part"));
+                for (int i = 1; i < 100; i++) { drive.CopyFile(first.Id, big.Id, "part-" + i.ToString("000") + ".txt"); }
+                // The 101st child is on the listing's second page.
+                var sub = drive.CreateFolder(big.Id, "Sub");
+
+                Assert.False(drive.GetCreateFolder(big.Id, "Sub").IsNew);
+                Assert.Equal(sub.Id, drive.GetCreateFolder(big.Id, "Sub").FolderId);
+                var withFields = drive.GetFile(big.Id, "part-099.txt", true);
+                Assert.Equal(new object[] { "part-099.txt", 4L }, new object[] { withFields.Name, withFields.Size });
+                Assert.Equal(101, drive.GetSyncFileInfo(drive.CopyFolder(big.Id, root, true).Id).Files.Count);
+
+                var pdf = drive.UploadPDF(root, "doc.pdf", Encoding.ASCII.GetBytes("%PDF-1.4"));
+                Assert.NotEqual(pdf.Id, drive.UploadPDF(root, "doc.pdf", Encoding.ASCII.GetBytes("%PDF-1.5")).Id);
+
+                // The upload into a folder that is gone fails, and the file it was to replace stays.
+                Assert.ThrowsAny<Exception>(() => drive.UpdateFile("gone-folder", first.Id, "part-000.txt", "", false, Encoding.UTF8.GetBytes("new")));
+                Assert.Equal("part-000.txt", drive.GetFile(first.Id).Name);
+
+                var offline = new GoogleDriveActions(new GoogleAuth(google.Config(driveUrl: "http://127.0.0.1:" + Comms.GetRandomUnusedPort()), authPath).GetAuth());
+                Assert.ThrowsAny<Exception>(() => offline.UploadFile(root, "new.txt", "", false, Encoding.UTF8.GetBytes("new")));
+                Assert.ThrowsAny<Exception>(() => offline.DownloadFile(first.Id));
+            }
+        }
+
+        [Fact]
         public void WinSecurity_EncryptFileThenDecryptFile_GivesBackTheBytes()
         {
             // DecryptFile logs to install-log.txt in this folder, which the caller must make first.
@@ -118,11 +157,21 @@ namespace SolroNor.Tests
             string folder = StandIn.NewFolder();
             byte[] bytes = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes(Path.Combine(folder, "secret.json"), bytes);
+            File.WriteAllText(Path.Combine(folder, "secret.txt"), "same name, other extension");
 
             WinSecurity.EncryptFile(new FileInfo(Path.Combine(folder, "secret.json")));
-            Assert.NotEqual(bytes, File.ReadAllBytes(Path.Combine(folder, "secret.enc")).Skip(8).Take(1000));
-            WinSecurity.DecryptFile(new FileInfo(Path.Combine(folder, "secret.enc")), ".out");
-            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(folder, "secret.out")));
+            WinSecurity.EncryptFile(new FileInfo(Path.Combine(folder, "secret.txt")));
+            Assert.NotEqual(bytes, File.ReadAllBytes(Path.Combine(folder, "secret.json.enc")).Skip(8).Take(1000));
+            WinSecurity.DecryptFile(new FileInfo(Path.Combine(folder, "secret.json.enc")), ".out");
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(folder, "secret.json.out")));
+            WinSecurity.DecryptFile(new FileInfo(Path.Combine(folder, "secret.txt.enc")), ".out");
+            Assert.Equal("same name, other extension", File.ReadAllText(Path.Combine(folder, "secret.txt.out")));
+
+            // An encrypted file encrypted again is read whole, not emptied first.
+            byte[] encrypted = File.ReadAllBytes(Path.Combine(folder, "secret.json.enc"));
+            WinSecurity.EncryptFile(new FileInfo(Path.Combine(folder, "secret.json.enc")));
+            WinSecurity.DecryptFile(new FileInfo(Path.Combine(folder, "secret.json.enc.enc")), ".back");
+            Assert.Equal(encrypted, File.ReadAllBytes(Path.Combine(folder, "secret.json.enc.back")));
         }
 
         [Fact]
@@ -140,11 +189,12 @@ namespace SolroNor.Tests
         public void RegKeys_PathsFromTheRegistry_TakeVersionKeysAndExistingFolders_DropExcludedAndNested()
         {
             string projects = StandIn.NewFolder();
-            foreach (var folder in new[] { "A/Inner", "B", "C" }) { Directory.CreateDirectory(Path.Combine(projects, folder)); }
+            foreach (var folder in new[] { "A/Inner", "AB", "B", "C" }) { Directory.CreateDirectory(Path.Combine(projects, folder)); }
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\IxraRix", false);
             var version = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IxraRix\IxraRix2021\Paths");
             version.SetValue("One", Path.Combine(projects, "A"));
             version.SetValue("Nested", Path.Combine(projects, "A", "Inner"));
+            version.SetValue("Sibling", Path.Combine(projects, "AB"));
             version.SetValue("Two", Path.Combine(projects, "B"));
             version.SetValue("Gone", Path.Combine(projects, "missing"));
             version.SetValue("Skip", Path.Combine(projects, "C"));
@@ -152,7 +202,7 @@ namespace SolroNor.Tests
 
             var paths = RegKeys.GetPathsFromRegistryCurrentUser(new List<string> { "Skip" });
 
-            Assert.Equal(new[] { "One", "Two" }, paths.Select(x => x.RegKeyName).OrderBy(x => x));
+            Assert.Equal(new[] { "One", "Sibling", "Two" }, paths.Select(x => x.RegKeyName).OrderBy(x => x));
             Assert.All(paths, x => Assert.Equal("IxraRix2021", x.Version));
             Assert.All(paths, x => Assert.Equal(1, x.Level));
             Assert.Equal(Path.Combine(projects, "B"), paths.Single(x => x.RegKeyName == "Two").FullPath);
@@ -162,6 +212,8 @@ namespace SolroNor.Tests
         [Fact]
         public void RegKeys_SolroNorValues_StartupEntry_InstallAndBrowser()
         {
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\IxraRix\SolroNor", false);
+            Assert.Equal("", RegKeys.GetFromSolroNor("Test Value"));
             RegKeys.AddToSolroNor("Test Value", "1");
             Assert.True(RegKeys.IsInSolroNor("Test Value"));
             Assert.Equal("1", RegKeys.GetFromSolroNor("Test Value"));
@@ -183,8 +235,14 @@ namespace SolroNor.Tests
             Assert.Equal(@"C:\Apps\SolroNor", RegKeys.GetInstallPath());
             Assert.Equal("1.0.5", RegKeys.GetInstalledVersion());
 
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\Shell\Associations\URLAssociations\http\UserChoice", false);
+            Assert.Equal("", RegKeys.GetDefaultBrowserPath());
             Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\Shell\Associations\URLAssociations\http\UserChoice").SetValue("ProgId", "RegKeysTestURL");
+            Registry.ClassesRoot.DeleteSubKeyTree("RegKeysTestURL", false);
+            Assert.Equal("", RegKeys.GetDefaultBrowserPath());
             Registry.ClassesRoot.CreateSubKey(@"RegKeysTestURL\shell\open\command").SetValue(null, "\"/opt/browser/run\" --single-argument %1");
+            Assert.Equal("/opt/browser/run", RegKeys.GetDefaultBrowserPath());
+            Registry.ClassesRoot.CreateSubKey(@"RegKeysTestURL\shell\open\command").SetValue(null, "/opt/browser/run %1");
             Assert.Equal("/opt/browser/run", RegKeys.GetDefaultBrowserPath());
         }
 

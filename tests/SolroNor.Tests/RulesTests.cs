@@ -26,8 +26,12 @@ namespace SolroNor.Tests
                 File.WriteAllText(Path.Combine(folder, name), name);
                 return new CloudSyncFile(new FileInfo(Path.Combine(folder, name)), new CloudFileInfo("id-" + name, name, name.Length, DateTime.Now), "parent");
             }).ToList();
+            Directory.CreateDirectory(Path.Combine(folder, "Gone"));
+            File.WriteAllText(Path.Combine(folder, "Gone", "inside.txt"), "inside");
+            tracked.Add(new CloudSyncFile(new FileInfo(Path.Combine(folder, "Gone", "inside.txt")), new CloudFileInfo("id-inside", "inside.txt", 6, DateTime.Now), "gone-parent"));
             File.WriteAllText(Path.Combine(folder, "changed.txt"), "changed, and longer now");
             File.Delete(Path.Combine(folder, "deleted.txt"));
+            Directory.Delete(Path.Combine(folder, "Gone"), true);
             File.WriteAllText(Path.Combine(folder, "new.txt"), "new");
 
             var result = new LocalFileChecker(tracked).Run();
@@ -36,7 +40,7 @@ namespace SolroNor.Tests
             Assert.Equal("parent", result.New[0].CloudParentId);
             Assert.True(result.New[0].IsNewLocalFile);
             Assert.Equal(new[] { "changed.txt" }, result.Update.Select(x => x.LocalFile.Name));
-            Assert.Equal(new[] { "deleted.txt" }, result.Delete.Select(x => x.LocalFile.Name));
+            Assert.Equal(new[] { "deleted.txt", "inside.txt" }, result.Delete.Select(x => x.LocalFile.Name));
         }
 
         [Fact]
@@ -68,6 +72,10 @@ namespace SolroNor.Tests
                 Assert.Equal(new[] { Path.Combine(localFolder, "new.txt") }, result.New.Select(x => x.LocalFile.FullName));
                 Assert.Equal(new[] { "changed.txt" }, result.Update.Select(x => x.CloudFile.Name));
                 Assert.Equal(new[] { "deleted.txt" }, result.Delete.Select(x => x.CloudFile.Name));
+
+                // An update whose upload fails, here into a folder that is gone, keeps the Drive copy.
+                Assert.ThrowsAny<Exception>(() => provider.UpdateFile("gone-folder", tracked[0].CloudFile.Id, "same.txt", Encoding.UTF8.GetBytes("new")));
+                Assert.Equal("same.txt", google.DriveContent("Shop/same.txt"));
             }
         }
 

@@ -134,13 +134,13 @@ namespace SolroNor.Helpers
         }
 
         /// <summary>
-        /// True for an active backup path itself, or for a path that is longer than one and
-        /// contains the FullPath of an active backup path whose Level equals MaxPathLevels.
+        /// True for an active backup path itself, or for a path that lies inside an active backup
+        /// path whose Level equals MaxPathLevels.
         /// </summary>
         private bool FolderPathIsIncluded(string folderPath)
         {
             bool directMatch = BackupPaths.Where(x => x.FullPath == folderPath && x.IsActive).Any();
-            bool offspring = BackupPaths.Where(x => folderPath.Contains(x.FullPath) && folderPath != x.FullPath && x.Level == Program.appContext.MaxPathLevels && x.IsActive).Any();
+            bool offspring = BackupPaths.Where(x => folderPath.StartsWith(x.FullPath + Path.DirectorySeparatorChar) && folderPath != x.FullPath && x.Level == Program.appContext.MaxPathLevels && x.IsActive).Any();
             return directMatch || offspring;
         }
     }

@@ -48,8 +48,9 @@ namespace SolroNor.Helpers
             foreach (KeyValuePair<string, string> folderToCheck in FoldersToCheck)
             {
                 DirectoryInfo dir = new DirectoryInfo(folderToCheck.Key);
-                // Lists only the files directly in the folder, not those in subfolders.
-                FileInfo[] files = dir.GetFiles();
+                // Lists only the files directly in the folder, not those in subfolders. A deleted
+                // folder lists none, and its tracked files are found deleted below.
+                FileInfo[] files = dir.Exists ? dir.GetFiles() : new FileInfo[0];
                 for (int i = 0; i < files.Length; i++)
                 {
                     FileInfo fileInfo = files[i];
