@@ -307,12 +307,13 @@ namespace GoogleStandIn
             if ((method == "POST" || method == "PATCH") && query["upload_id"] == null)
             {
                 if (fileId != "" && Find(fileId) == null) { Reply(context, 404, Error(404, "File not found: " + fileId + ".")); return; }
+                string metadata = Encoding.UTF8.GetString(body);
                 // As in Drive, the folder a file is uploaded into must exist.
-                var parents = string.IsNullOrWhiteSpace(Encoding.UTF8.GetString(body)) ? null : JObject.Parse(Encoding.UTF8.GetString(body))["parents"];
+                var parents = string.IsNullOrWhiteSpace(metadata) ? null : JObject.Parse(metadata)["parents"];
                 string missingParent = parents?.Select(p => (string)p).FirstOrDefault(p => Find(p) == null);
                 if (missingParent != null) { Reply(context, 404, Error(404, "File not found: " + missingParent + ".")); return; }
                 string uploadId = "u" + Store.Current.nextId++;
-                uploads[uploadId] = new UploadSession { Metadata = Encoding.UTF8.GetString(body), TargetId = fileId };
+                uploads[uploadId] = new UploadSession { Metadata = metadata, TargetId = fileId };
                 context.Response.AddHeader("Location", baseUrl + "/upload/drive/v3/files?uploadType=resumable&upload_id=" + uploadId);
                 Reply(context, 200, null);
                 return;
